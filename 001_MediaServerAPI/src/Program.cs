@@ -1669,7 +1669,8 @@ static X509KeyStorageFlags CertKeyFlags()
         : X509KeyStorageFlags.DefaultKeySet;
 
 /// <summary>
-/// Returns the server's public IPv4 address by querying a public IP-echo service.
+/// Returns the server's public IPv4 address by querying a public IP-echo service, which the
+/// MEDIASERVER_PUBLIC_IP_URL environment variable may point elsewhere.
 /// Returns null when the service is unreachable.
 /// </summary>
 static string? GetPublicIpAddress()
@@ -1678,7 +1679,8 @@ static string? GetPublicIpAddress()
     {
         using var http = new HttpClient();
         http.Timeout = TimeSpan.FromSeconds(5);
-        var ip = http.GetStringAsync("https://api.ipify.org").GetAwaiter().GetResult().Trim();
+        var echoUrl = Environment.GetEnvironmentVariable("MEDIASERVER_PUBLIC_IP_URL") ?? "https://api.ipify.org";
+        var ip = http.GetStringAsync(echoUrl).GetAwaiter().GetResult().Trim();
         return ip;
     }
     catch

@@ -4,6 +4,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 namespace MediaServer.API.Entities
 {
     public record DeviceHeartbeatRequest(string DeviceId, string DeviceName, string AuthToken);
+    public record PairingCompleteRequest(string DeviceId, string? DeviceName, string PairingCode);
     public record ProUnlockRequest(string DeviceId, string DeviceName, string AuthToken, string ProKey);
     /// <summary>
     /// Unlocked is nullable, so a report may leave the unlock state unset.

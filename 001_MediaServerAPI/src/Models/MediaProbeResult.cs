@@ -5,8 +5,14 @@ namespace MediaServer.API.Models;
 /// </summary>
 public record MediaProbeResult(
     int ItemId,
-    bool Success,
-    ProbeData? Probe,
-    string? Error,
-    DateTime LastUpdatedUtc
+    string? Container,
+    string? VideoCodec,
+    string? AudioCodec,
+    int? Width,
+    int? Height,
+    double? DurationSeconds,
+    long? BitRate,
+    DateTime ProbedAtUtc,
+    List<AudioStreamInfo>? AudioStreams = null,
+    List<SubtitleStreamInfo>? SubtitleStreams = null
 );

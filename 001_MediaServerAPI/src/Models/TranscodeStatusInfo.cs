@@ -6,8 +6,8 @@ namespace MediaServer.API.Models;
 public record TranscodeStatusInfo(
     int ItemId,
     string Status,
-    int ProgressPercent,
-    string StatusText,
-    string EtaText,
-    DateTime LastUpdatedUtc,
+    double ProgressPercentage,
+    string Message,
+    string? EstimatedTimeRemaining,
+    DateTime LastUpdatedAtUtc,
     string? Error = null);

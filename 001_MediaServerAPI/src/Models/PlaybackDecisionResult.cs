@@ -3,9 +3,10 @@ namespace MediaServer.API.Models;
 /// <summary>
 /// A playback strategy decision for a media item.
 /// </summary>
-public record PlaybackDecision(
+public record PlaybackDecisionResult(
     int ItemId,
     string Mode,
-    string? Url,
-    bool RequiresTranscode
+    string Reason,
+    string? DirectUrl,
+    string? TranscodeUrl
 );
