@@ -82,6 +82,8 @@ namespace MediaServer.Desktop
                 }
             }
 
+            Console.WriteLine($"[{DateTime.Now:HH:mm:ss}] [App] Avalonia desktop app started");
+
             base.OnFrameworkInitializationCompleted();
         }
     }

@@ -147,6 +147,8 @@ namespace MediaServer.Desktop
             set => SetField(ref _serverNetworkInfoText, value);
         }
 
+        public string AppVersionText => $"v{typeof(MainWindow).Assembly.GetName().Version?.ToString(3)}";
+
         public string SelectedLibraryNameText => SelectedLibrary == null ? "No library selected" : $"Name: {SelectedLibrary.Name}";
         public string SelectedLibraryPathText => SelectedLibrary == null ? string.Empty : $"Path: {SelectedLibrary.Path}";
         /// <summary>
@@ -218,6 +220,44 @@ namespace MediaServer.Desktop
                 return resp.StatusCode == System.Net.HttpStatusCode.OK;
             }
             catch { return false; }
+        }
+
+        /// <summary>
+        /// Leaves an API that already answers /health alone. Otherwise starts the API shipped in
+        /// the api/ folder beside this program and waits until its /health answers.
+        /// </summary>
+        private async Task StartBundledApiIfNeededAsync()
+        {
+            if (await IsApiResponsiveAsync()) return;
+
+            var apiDir = System.IO.Path.Combine(AppContext.BaseDirectory, "api");
+            var apiDll = System.IO.Path.Combine(apiDir, "MediaServer.API.dll");
+            if (!System.IO.File.Exists(apiDll))
+            {
+                StatusMessage = "Bundled API not found: " + apiDll;
+                return;
+            }
+
+            try
+            {
+                var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+                {
+                    UseShellExecute = false,
+                    WorkingDirectory = apiDir
+                };
+                psi.ArgumentList.Add(apiDll);
+                _apiProcess = Process.Start(psi);
+                _startedBundledApi = _apiProcess != null;
+                StatusMessage = "Starting the bundled API...";
+
+                for (var attempt = 0; attempt < 120 && _apiProcess is { HasExited: false }; attempt++)
+                {
+                    if (await IsApiResponsiveAsync()) return;
+                    await Task.Delay(250);
+                }
+                StatusMessage = "The bundled API did not start.";
+            }
+            catch (Exception ex) { StatusMessage = "Starting the bundled API failed: " + ex.Message; }
         }
 
         private static string GetLocalNetworkInfo(int httpsPort = 8443, int httpPort = 5076)
@@ -428,7 +468,8 @@ namespace MediaServer.Desktop
                     TranscodeStatus= item.TranscodeStatus?.StatusText ?? item.TranscodeStatus?.Status ?? string.Empty,
                     RawStatus      = item.TranscodeStatus?.Status ?? string.Empty,
                     ProgressText   = item.TranscodeStatus == null ? string.Empty : $"{item.TranscodeStatus.ProgressPercent:0.#}%",
-                    ProgressPercent= item.TranscodeStatus?.ProgressPercent ?? 0
+                    ProgressPercent= item.TranscodeStatus?.ProgressPercent ?? 0,
+                    Probe          = item.Probe
                 })
                 .ToList();
 

@@ -2,7 +2,9 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -29,7 +31,7 @@ namespace MediaServer.Desktop
         /// and the header image open it, so the asset must be built in as an Avalonia resource or
         /// constructing the window fails.
         /// </summary>
-        private const string AppIconUri = "avares://HomeStream.Server/Assets/appicon.png";
+        internal const string AppIconUri = "avares://HomeStream.Server/Assets/appicon.png";
 
         /// <summary>
         /// Colors are ARGB hex. CardBackgroundBrush has alpha 0xCC, about 80 percent opaque, so the
@@ -243,7 +245,7 @@ namespace MediaServer.Desktop
                 }
             };
 
-            var pairingCodeText = CreateBoundText("PairingCode", 16, new ImmutableSolidColorBrush(0xFF38BDF8));
+            var pairingCodeText = CreateBoundText("PairingText", 16, new ImmutableSolidColorBrush(0xFF38BDF8));
             pairingCodeText.FontWeight = FontWeight.Bold;
             pairingCodeText.VerticalAlignment = VerticalAlignment.Center;
 
@@ -305,7 +307,7 @@ namespace MediaServer.Desktop
                         Children =
                         {
                             titleRow,
-                            CreateBoundText("ServerInfoText", 12, MutedBrush),
+                            CreateBoundText("ServerStatusText", 12, MutedBrush),
                             pairingRow
                         }
                     },
@@ -427,9 +429,9 @@ namespace MediaServer.Desktop
                 Children =
                 {
                     CreateSectionHeader("Selected Library"),
-                    CreateBoundText("SelectedLibraryName", 13, null, TextWrapping.Wrap),
-                    CreateBoundText("SelectedLibraryPath", 11, MutedBrush, TextWrapping.Wrap),
-                    CreateBoundText("SelectedLibraryInfo", 11, MutedBrush)
+                    CreateBoundText("SelectedLibraryNameText", 13, null, TextWrapping.Wrap),
+                    CreateBoundText("SelectedLibraryPathText", 11, MutedBrush, TextWrapping.Wrap),
+                    CreateBoundText("SelectedLibraryCountText", 11, MutedBrush)
                 }
             };
 
@@ -482,7 +484,7 @@ namespace MediaServer.Desktop
         private Border BuildMaxTranscodesCard()
         {
             // Accepts whole numbers from 1 to 5, and FormatString "0" shows no decimals. The
-            // two-way binding writes MaxTranscodes as the value changes, while the Apply button
+            // two-way binding writes MaxConcurrentTranscodes as the value changes, while the Apply button
             // runs ApplyMaxTranscodes_Click as a separate step.
             var maxTranscodes = new NumericUpDown
             {
@@ -492,7 +494,7 @@ namespace MediaServer.Desktop
                 Width = 140,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            maxTranscodes.Bind(NumericUpDown.ValueProperty, new Binding("MaxTranscodes") { Mode = BindingMode.TwoWay });
+            maxTranscodes.Bind(NumericUpDown.ValueProperty, new Binding("MaxConcurrentTranscodes") { Mode = BindingMode.TwoWay });
 
             var applyButton = new Button
             {
@@ -511,9 +513,9 @@ namespace MediaServer.Desktop
                 FontSize = 11,
                 TextWrapping = TextWrapping.Wrap
             };
-            // Visibility comes from ShowTranscodeWarning, not from the spinner value directly; the
+            // Visibility comes from IsMaxTranscodesWarningVisible, not from the spinner value directly; the
             // text names 3 as the threshold.
-            warning.Bind(Visual.IsVisibleProperty, new Binding("ShowTranscodeWarning"));
+            warning.Bind(Visual.IsVisibleProperty, new Binding("IsMaxTranscodesWarningVisible"));
 
             var content = new StackPanel
             {
@@ -542,8 +544,8 @@ namespace MediaServer.Desktop
 
             var ffmpegStatus = CreateBoundText("FfmpegStatusText", 11);
             // CreateBoundText got no brush, so the style's TextBrush applies until this binding
-            // supplies FfmpegStatusBrush.
-            ffmpegStatus.Bind(TextBlock.ForegroundProperty, new Binding("FfmpegStatusBrush"));
+            // supplies FfmpegStatusColor.
+            ffmpegStatus.Bind(TextBlock.ForegroundProperty, new Binding("FfmpegStatusColor"));
             ffmpegStatus.VerticalAlignment = VerticalAlignment.Center;
 
             // This local Height of 4 takes precedence over the 3 set by the window's ProgressBar
@@ -557,28 +559,28 @@ namespace MediaServer.Desktop
             // The bar runs from 0 to 100, so FfmpegDownloadProgress is read as a percentage; a
             // value of 42 fills 42 percent of the bar.
             progressBar.Bind(RangeBase.ValueProperty, new Binding("FfmpegDownloadProgress"));
-            // The bar and the download status text below are shown only while IsDownloadingFfmpeg
+            // The bar and the download status text below are shown only while IsFfmpegDownloading
             // is true.
-            progressBar.Bind(Visual.IsVisibleProperty, new Binding("IsDownloadingFfmpeg"));
+            progressBar.Bind(Visual.IsVisibleProperty, new Binding("IsFfmpegDownloading"));
 
-            var downloadStatus = CreateBoundText("FfmpegDownloadStatusText", 11, MutedBrush, TextWrapping.Wrap);
-            downloadStatus.Bind(Visual.IsVisibleProperty, new Binding("IsDownloadingFfmpeg"));
+            var downloadStatus = CreateBoundText("FfmpegDownloadProgressText", 11, MutedBrush, TextWrapping.Wrap);
+            downloadStatus.Bind(Visual.IsVisibleProperty, new Binding("IsFfmpegDownloading"));
 
             var downloadButton = new Button { Content = "↓ Download FFmpeg", FontSize = 12 };
             downloadButton.Click += DownloadFfmpeg_Click;
             // The leading ! negates the bound value, so the button is disabled for as long as
-            // IsDownloadingFfmpeg is true. Its visibility is governed separately by
-            // ShowDownloadFfmpegButton.
-            downloadButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsDownloadingFfmpeg"));
+            // IsFfmpegDownloading is true. Its visibility is governed separately by
+            // IsFfmpegDownloadVisible.
+            downloadButton.Bind(InputElement.IsEnabledProperty, new Binding("!IsFfmpegDownloading"));
             downloadButton.Classes.Add("primary");
             // The download and remove buttons each have their own visibility flag, so neither
             // one's state is inferred from the other.
-            downloadButton.Bind(Visual.IsVisibleProperty, new Binding("ShowDownloadFfmpegButton"));
+            downloadButton.Bind(Visual.IsVisibleProperty, new Binding("IsFfmpegDownloadVisible"));
 
             var removeButton = new Button { Content = "🗑 Remove FFmpeg", FontSize = 12 };
             removeButton.Click += UninstallFfmpeg_Click;
             removeButton.Classes.Add("danger");
-            removeButton.Bind(Visual.IsVisibleProperty, new Binding("ShowRemoveFfmpegButton"));
+            removeButton.Bind(Visual.IsVisibleProperty, new Binding("IsFfmpegUninstallVisible"));
 
             var content = new StackPanel
             {
@@ -653,7 +655,7 @@ namespace MediaServer.Desktop
                 Children =
                 {
                     CreateSectionHeader("Remote Access"),
-                    CreateBoundText("RemoteAccessText", 11, MutedBrush, TextWrapping.Wrap),
+                    CreateBoundText("ServerNetworkInfoText", 11, MutedBrush, TextWrapping.Wrap),
                     setupSteps
                 }
             };
@@ -669,7 +671,7 @@ namespace MediaServer.Desktop
                 Children =
                 {
                     CreateSectionHeader("Status"),
-                    CreateBoundText("StatusText", 12, null, TextWrapping.Wrap)
+                    CreateBoundText("StatusMessage", 12, null, TextWrapping.Wrap)
                 }
             };
 
@@ -685,7 +687,7 @@ namespace MediaServer.Desktop
                 CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(8, 2, 8, 2),
                 VerticalAlignment = VerticalAlignment.Center,
-                Child = CreateBoundText("LibraryVideoCountText", 12, MutedBrush)
+                Child = CreateBoundText("VideoListSummaryText", 12, MutedBrush)
             };
 
             var titleBar = new Border
@@ -714,7 +716,7 @@ namespace MediaServer.Desktop
             };
 
             ItemsListBox = new ListBox { Name = "ItemsListBox" };
-            ItemsListBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("LibraryVideos"));
+            ItemsListBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("LibraryItems"));
             ItemsListBox.SelectionChanged += ItemsListBox_SelectionChanged;
             ItemsListBox.ItemTemplate = CreateLibraryVideoTemplate();
 
@@ -776,6 +778,30 @@ namespace MediaServer.Desktop
                 Margin = new Thickness(0, 0, 0, bottomMargin),
                 Child = child
             };
+        }
+
+        /// <summary>
+        /// A row of the Libraries list: the library's name over its path.
+        /// </summary>
+        private static FuncDataTemplate<LibraryItemViewModel> CreateLibraryItemTemplate()
+        {
+            return new FuncDataTemplate<LibraryItemViewModel>((_, _) => new StackPanel
+            {
+                Margin = new Thickness(6, 4, 6, 4),
+                Children =
+                {
+                    CreateBoundText("Name", 13),
+                    CreateBoundText("Path", 10, MutedBrush)
+                }
+            });
+        }
+
+        /// <summary>
+        /// A card of the video list, built by BuildMediaItem and bound to its LibraryVideoViewModel.
+        /// </summary>
+        private FuncDataTemplate<LibraryVideoViewModel> CreateLibraryVideoTemplate()
+        {
+            return new FuncDataTemplate<LibraryVideoViewModel>((_, _) => BuildMediaItem());
         }
 
         private static TextBlock CreateSectionHeader(string text)

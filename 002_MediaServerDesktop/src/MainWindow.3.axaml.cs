@@ -22,20 +22,20 @@ public partial class MainWindow : Window
 
         var reprobeItem = new MenuItem { Header = "Re-probe" };
         reprobeItem.Click += ReprobeItem_Click;
-        // Tag is bound to the card's FilePath, the only per-item value these menu items carry.
-        reprobeItem.Bind(Control.TagProperty, new Binding("FilePath"));
+        // Tag is bound to the card's item Id, which each menu handler acts on.
+        reprobeItem.Bind(Control.TagProperty, new Binding("Id"));
         menu.Items.Add(reprobeItem);
 
         var retranscodeItem = new MenuItem { Header = "Re-transcode" };
         retranscodeItem.Click += RetranscodeItem_Click;
-        retranscodeItem.Bind(Control.TagProperty, new Binding("FilePath"));
+        retranscodeItem.Bind(Control.TagProperty, new Binding("Id"));
         menu.Items.Add(retranscodeItem);
 
         menu.Items.Add(new Separator());
 
         var removeItem = new MenuItem { Header = "Remove from list" };
         removeItem.Click += RemoveItemFromList_Click;
-        removeItem.Bind(Control.TagProperty, new Binding("FilePath"));
+        removeItem.Bind(Control.TagProperty, new Binding("Id"));
         removeItem.Foreground = new SolidColorBrush(Color.Parse("#FF6B6B"));
         menu.Items.Add(removeItem);
 

@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -502,7 +503,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
     }
 
-    private static string FormatBytes(long bytes) => bytes switch
+    internal static string FormatBytes(long bytes) => bytes switch
     {
         >= 1_000_000 => $"{bytes / 1_000_000.0:F1} MB",
         >= 1_000 => $"{bytes / 1_000.0:F1} KB",
