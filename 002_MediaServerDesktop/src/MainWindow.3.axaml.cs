@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -51,6 +52,9 @@ public partial class MainWindow : Window
             ClipToBounds = true,
             ContextFlyout = menu
         };
+        // A right-click opens only the context menu: it must not select the card, since selecting
+        // opens the modal action dialog, which would block the menu.
+        root.AddHandler(PointerPressedEvent, (_, e) => e.Handled |= e.GetCurrentPoint(root).Properties.IsRightButtonPressed);
 
         // The first column is a fixed 4 px status strip; the content gets the rest.
         var layout = new Grid { ColumnDefinitions = new ColumnDefinitions("4,*") };

@@ -41,13 +41,18 @@ public sealed class DesktopHarness : IDisposable
         Environment.SetEnvironmentVariable("MEDIASERVER_PUBLIC_IP_URL", "http://127.0.0.1:9/");
     }
 
-    /// <summary>Shows a new main window and waits until it shows the API's pairing code.</summary>
+    /// <summary>
+    /// Shows a new main window and waits until it shows the API's pairing code and its opening
+    /// refreshes are over, so that they overwrite no later status line.
+    /// </summary>
     public async Task<MainWindow> OpenWindowAsync()
     {
         var window = new MainWindow();
         _windows.Add(window);
         window.Show();
         await Until(() => window.PairingText.Length == 6, 60);
+        await Task.Delay(1500);
+        await Until(() => window.StatusMessage.StartsWith("Refreshed at"));
         return window;
     }
 

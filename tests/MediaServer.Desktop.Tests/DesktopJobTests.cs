@@ -1,8 +1,11 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using MediaServer.Desktop;
@@ -85,9 +88,8 @@ public sealed class DesktopJobTests : IDisposable
         _harness.MakeVideo("a.mp4");
         await _harness.Api.PostAsJsonAsync("/libraries", new { name = "Films", path = _harness.MediaDir });
         Click(window, "Refresh");
-        await Until(() => Texts(window).Contains("Server running | Libraries: 1 | Items: 1 | Active transcodes: 0"));
-        Assert.Contains(window.Libraries, x => x.Name == "Films");
-        Assert.StartsWith("Refreshed at", window.StatusMessage);
+        await Until(() => Texts(window).Contains("Server running | Libraries: 1 | Items: 1 | Active transcodes: 0")
+            && window.Libraries.Any(x => x.Name == "Films") && window.StatusMessage.StartsWith("Refreshed at"));
     }
 
     [AvaloniaFact]
@@ -152,14 +154,19 @@ public sealed class DesktopJobTests : IDisposable
         var items = window.FindControl<ListBox>("ItemsListBox")!;
         var b = window.LibraryItems.Single(x => x.FileName == "b.avi");
 
-        // The card's context menu: Re-probe probes only its own item.
+        // A right-click on a card opens its context menu alone; Re-probe probes only its own item.
         var card = items.ContainerFromItem(b)!.GetVisualDescendants().OfType<Border>().First(x => x.ContextFlyout != null);
         var menu = (MenuFlyout)card.ContextFlyout!;
-        menu.ShowAt(card);
+        var point = card.TranslatePoint(new Point(20, 10), window)!.Value;
+        window.MouseDown(point, MouseButton.Right);
+        window.MouseUp(point, MouseButton.Right);
+        await Until(() => menu.IsOpen);
+        Assert.Empty(window.OwnedWindows);
         var reprobe = menu.Items.OfType<MenuItem>().Single(x => (string?)x.Header == "Re-probe");
         Assert.Equal(b.Id, reprobe.Tag);
         reprobe.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
-        await Until(() => window.StatusMessage == $"Re-probed item {b.Id}.");
+        // The status line is set before the list is synced again.
+        await Until(() => window.StatusMessage == $"Re-probed item {b.Id}." && window.LibraryItems.Any(x => x.VideoCodec == "mpeg4"));
         menu.Hide();
         Assert.Equal("mpeg4", window.LibraryItems.Single(x => x.FileName == "b.avi").VideoCodec);
         Assert.Equal(string.Empty, window.LibraryItems.Single(x => x.FileName == "a.mp4").VideoCodec);
@@ -168,11 +175,12 @@ public sealed class DesktopJobTests : IDisposable
         items.SelectedItem = window.LibraryItems.Single(x => x.FileName == "b.avi");
         await Until(() => window.OwnedWindows.Count == 1);
         Click(window.OwnedWindows[0], "Re-transcode");
-        await Until(() => window.StatusMessage == $"Queued re-transcode for item {b.Id}.");
+        await Until(() => window.StatusMessage == $"Queued re-transcode for item {b.Id}."
+            && window.LibraryItems.Single(x => x.FileName == "b.avi").RawStatus != string.Empty);
         items.SelectedItem = window.LibraryItems.Single(x => x.FileName == "a.mp4");
         await Until(() => window.OwnedWindows.Count == 1);
         Click(window.OwnedWindows[0], "Remove from list");
-        await Until(() => window.StatusMessage.StartsWith("Removed item"));
+        await Until(() => window.StatusMessage.StartsWith("Removed item") && window.LibraryItems.Count == 1);
         Assert.Equal(new[] { "b.avi" }, window.LibraryItems.Select(x => x.FileName));
         Assert.Equal(1, (await _harness.GetJsonAsync("/items")).GetArrayLength());
     }
