@@ -230,9 +230,9 @@ namespace MediaServer.Desktop
         {
             if (await IsApiResponsiveAsync()) return;
 
-            var apiDir = System.IO.Path.Combine(AppContext.BaseDirectory, "api");
-            var apiDll = System.IO.Path.Combine(apiDir, "MediaServer.API.dll");
-            if (!System.IO.File.Exists(apiDll))
+            var apiDir = Path.Combine(AppContext.BaseDirectory, "api");
+            var apiDll = Path.Combine(apiDir, "MediaServer.API.dll");
+            if (!File.Exists(apiDll))
             {
                 StatusMessage = "Bundled API not found: " + apiDll;
                 return;
