@@ -40,7 +40,7 @@ bool ffmpegAvailable = false;
 bool ffprobeAvailable = false;
 string? certPath = null;
 
-var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
 var appDataPath = Path.Combine(localAppData, "MediaServer");
 Directory.CreateDirectory(appDataPath);
 var db = new Database(Path.Combine(appDataPath, "mediaserver.db"));

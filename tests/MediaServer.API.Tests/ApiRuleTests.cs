@@ -94,4 +94,13 @@ public sealed class ApiRuleTests : IDisposable
         Assert.Equal("forced transcoding for universal device compatibility", forced.GetProperty("reason").GetString());
         Assert.Equal($"/hls/{a}/master.m3u8?{auth}", forced.GetProperty("transcodeUrl").GetString());
     }
+
+    [Fact]
+    public async Task DataGoesUnderXdgDataHomeEvenBeforeThatFolderExists()
+    {
+        var dataHome = Path.Combine(_api.Root, "new-user", "share");
+        await _api.StartAsync(new Dictionary<string, string> { ["XDG_DATA_HOME"] = dataHome });
+        Assert.Equal(Path.Combine(dataHome, "MediaServer", "hls"), (await _api.GetJsonAsync("/")).GetProperty("hlsRootPath").GetString());
+        Assert.True(File.Exists(Path.Combine(dataHome, "MediaServer", "mediaserver.db")));
+    }
 }
