@@ -2749,6 +2749,15 @@ static bool StartTranscodeIfNeeded(
     return true;
 }
 
+/// <summary>
+/// True once /transcodes/stop-all has cancelled the item: its transcode is then neither started,
+/// retried nor marked failed.
+/// </summary>
+static bool IsTranscodeCancelled(ConcurrentDictionary<int, TranscodeStatusInfo> transcodeStatuses, int itemId)
+{
+    return transcodeStatuses.TryGetValue(itemId, out var status) && status.Status == "cancelled";
+}
+
 static async Task<double> GetMediaDurationAsync(string filePath)
 {
     try
@@ -2844,6 +2853,11 @@ static async Task RunTranscodeAsync(
     var candidateEncoder = GetBestHardwareEncoderName();
     var selectedEncoder = candidateEncoder ?? "libx264";
 
+    if (IsTranscodeCancelled(transcodeStatuses, item.Id))
+    {
+        return;
+    }
+
     var transcodingStatus = new TranscodeStatusInfo(
         ItemId: item.Id,
         Status: "transcoding",
@@ -2878,6 +2892,11 @@ static async Task RunTranscodeAsync(
             LastUpdatedAtUtc: DateTime.UtcNow);
         transcodeStatuses[item.Id] = readyStatus;
         db.SaveTranscodeStatus(readyStatus);
+        return;
+    }
+
+    if (IsTranscodeCancelled(transcodeStatuses, item.Id))
+    {
         return;
     }
 
@@ -2925,6 +2944,11 @@ static async Task RunTranscodeAsync(
                 LastUpdatedAtUtc: DateTime.UtcNow);
             transcodeStatuses[item.Id] = readyStatus;
             db.SaveTranscodeStatus(readyStatus);
+            return;
+        }
+
+        if (IsTranscodeCancelled(transcodeStatuses, item.Id))
+        {
             return;
         }
 

@@ -234,11 +234,15 @@ public sealed class ApiJobTests : IDisposable
         Assert.Equal(200, status);
         Assert.Equal("Missing", (await _api.GetJsonAsync($"/items/{itemId}/status")).GetProperty("hlsState").GetString());
 
+        // Stop-all cancels a queued transcode for good: it neither runs on nor turns to failed.
         (status, var started) = await _api.SendAsync(HttpMethod.Post, $"/items/{itemId}/transcode");
         Assert.True(started.GetProperty("started").GetBoolean());
-        (status, var stopped) = await _api.SendAsync(HttpMethod.Post, "/transcodes/stop-all");
+        (status, _) = await _api.SendAsync(HttpMethod.Post, "/transcodes/stop-all");
         Assert.Equal(200, status);
-        Assert.Equal("cancelled", (await _api.WaitForTranscodeAsync(itemId)).GetProperty("status").GetString());
+        await Task.Delay(3000);
+        var stopped = await _api.GetJsonAsync($"/items/{itemId}/status");
+        Assert.Equal("cancelled", stopped.GetProperty("transcodeStatus").GetProperty("status").GetString());
+        Assert.Equal("Missing", stopped.GetProperty("hlsState").GetString());
     }
 
     [Fact]
