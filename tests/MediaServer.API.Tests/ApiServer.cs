@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text.Json;
+using MediaServer.Tests;
 using Xunit;
 
 // Every test runs the API on its fixed ports 5076 and 8443, so they run one at a time.
@@ -94,24 +95,8 @@ public sealed class ApiServer : IDisposable
         await StartAsync(environment);
     }
 
-    /// <summary>An 8 s h264/aac mp4 or mpeg4/mp3 avi, made with ffmpeg.</summary>
     public string MakeVideo(string fileName, string videoCodec = "libx264", string audioCodec = "aac", int seconds = 8, string size = "320x240")
-    {
-        var path = Path.Combine(MediaDir, fileName);
-        var psi = new ProcessStartInfo("ffmpeg") { UseShellExecute = false, RedirectStandardError = true };
-        foreach (var arg in new[]
-        {
-            "-y", "-loglevel", "error",
-            "-f", "lavfi", "-i", $"testsrc=duration={seconds}:size={size}:rate=25",
-            "-f", "lavfi", "-i", $"sine=frequency=440:duration={seconds}",
-            "-c:v", videoCodec, "-c:a", audioCodec, "-shortest", path
-        }) psi.ArgumentList.Add(arg);
-        using var ffmpeg = Process.Start(psi)!;
-        var error = ffmpeg.StandardError.ReadToEnd();
-        ffmpeg.WaitForExit();
-        Assert.True(ffmpeg.ExitCode == 0, error);
-        return path;
-    }
+        => TestMedia.MakeVideo(MediaDir, fileName, videoCodec, audioCodec, seconds, size);
 
     public async Task<JsonElement> GetJsonAsync(string url)
     {

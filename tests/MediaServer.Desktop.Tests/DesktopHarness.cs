@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Avalonia;
@@ -8,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using MediaServer.Desktop;
+using MediaServer.Tests;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(MediaServer.Desktop.Tests.DesktopHarness))]
@@ -77,19 +77,7 @@ public sealed class DesktopHarness : IDisposable
     public async Task<JsonElement> GetJsonAsync(string url) => await Api.GetFromJsonAsync<JsonElement>(url);
 
     public void MakeVideo(string fileName, string videoCodec = "libx264", string audioCodec = "aac")
-    {
-        var psi = new ProcessStartInfo("ffmpeg") { UseShellExecute = false, RedirectStandardError = true };
-        foreach (var arg in new[]
-        {
-            "-y", "-loglevel", "error", "-f", "lavfi", "-i", "testsrc=duration=8:size=320x240:rate=25",
-            "-f", "lavfi", "-i", "sine=frequency=440:duration=8", "-c:v", videoCodec, "-c:a", audioCodec, "-shortest",
-            Path.Combine(MediaDir, fileName)
-        }) psi.ArgumentList.Add(arg);
-        using var ffmpeg = Process.Start(psi)!;
-        var error = ffmpeg.StandardError.ReadToEnd();
-        ffmpeg.WaitForExit();
-        Assert.True(ffmpeg.ExitCode == 0, error);
-    }
+        => TestMedia.MakeVideo(MediaDir, fileName, videoCodec, audioCodec);
 
     /// <summary>Creates a library through the Add Library card and selects it in the list.</summary>
     public static async Task<LibraryItemViewModel> CreateAndSelectLibraryAsync(MainWindow window, string name, string path)
