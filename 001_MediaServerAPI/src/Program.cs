@@ -146,6 +146,11 @@ foreach (var kvp in transcodeStatuses.ToList())
         transcodeStatuses[kvp.Value.ItemId] = requeuedStatus;
         db.SaveTranscodeStatus(requeuedStatus);
     }
+
+    if (ffmpegAvailable && transcodeStatuses[kvp.Key].Status == "queued" && mediaProbes.TryGetValue(kvp.Key, out var queuedProbe))
+    {
+        StartTranscodeIfNeeded(mediaItems[kvp.Key], queuedProbe, GetLibraryHlsRootPath(mediaItems[kvp.Key].LibraryId), mediaItems, transcodeStatuses, transcodeLocks, activeTranscodeProcesses, globalTranscodeGate, db);
+    }
 }
 
 var app = builder.Build();

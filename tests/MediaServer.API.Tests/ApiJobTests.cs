@@ -352,7 +352,7 @@ public sealed class ApiJobTests : IDisposable
     }
 
     [Fact]
-    public async Task A13_RestartBringsBackTheDataAndRequeuesACutTranscode()
+    public async Task A13_RestartBringsBackTheDataAndResumesACutTranscode()
     {
         await _api.StartAsync();
         _api.MakeVideo("long.avi", "mpeg4", "mp3", seconds: 120, size: "640x360");
@@ -379,9 +379,10 @@ public sealed class ApiJobTests : IDisposable
         Assert.Equal("long.avi", item.GetProperty("fileName").GetString());
         Assert.Equal("mpeg4", item.GetProperty("probe").GetProperty("videoCodec").GetString());
         Assert.Equal("mp3", item.GetProperty("probe").GetProperty("audioStreams")[0].GetProperty("codec").GetString());
-        var status = item.GetProperty("transcodeStatus");
-        Assert.Equal("queued", status.GetProperty("status").GetString());
-        Assert.Equal("Queued (server restart)", status.GetProperty("message").GetString());
+        Assert.Equal("ready", (await _api.WaitForTranscodeAsync(itemId)).GetProperty("status").GetString());
+        using var master = await _api.Client.GetAsync($"/hls/{itemId}/master.m3u8");
+        Assert.Equal(HttpStatusCode.OK, master.StatusCode);
+        Assert.Equal(0, (await _api.GetJsonAsync("/")).GetProperty("activeTranscodeCount").GetInt32());
         Assert.Equal(code, (await _api.GetJsonAsync("/pairing")).GetProperty("pairingCode").GetString());
         Assert.True((await _api.GetJsonAsync($"/devices/tv-1/license?authToken={token}")).GetProperty("isProAuthorized").GetBoolean());
     }
