@@ -161,12 +161,24 @@ if (app.Environment.IsDevelopment())
     app.UseSwaggerUI();
 }
 
-// Serves HLS playlists and segments with explicit content-type and cache headers.
-app.MapGet("/hls/{itemId:int}/{**filePath}", (int itemId, string filePath, HttpContext ctx) =>
+// Serves HLS playlists and segments with explicit content-type and cache headers, to a paired Pro
+// device only. The playlists carry its credentials on to the playlists and segments they name.
+app.MapGet("/hls/{itemId:int}/{**filePath}", (int itemId, string filePath, string? deviceId, string? authToken, HttpContext ctx) =>
 {
     if (!mediaItems.TryGetValue(itemId, out var item))
     {
         return Results.NotFound();
+    }
+
+    var access = AuthorizePlaybackAccess(db, deviceId, authToken);
+    if (!access.Allowed)
+    {
+        return Results.Json(new
+        {
+            error = access.Error,
+            requiresPairing = access.RequiresPairing,
+            requiresPro = access.RequiresPro
+        }, statusCode: access.StatusCode);
     }
 
     var itemLibHlsRoot = GetLibraryHlsRootPath(item.LibraryId);
@@ -199,6 +211,15 @@ app.MapGet("/hls/{itemId:int}/{**filePath}", (int itemId, string filePath, HttpC
     }
 
     ctx.Response.Headers.Connection = "keep-alive";
+
+    if (contentType == "application/vnd.apple.mpegurl")
+    {
+        string WithAuth(string uri) => AttachAuthTokenToUrl(uri, deviceId!.Trim(), authToken!.Trim());
+        var lines = File.ReadAllLines(requested).Select(line => line.StartsWith('#')
+            ? System.Text.RegularExpressions.Regex.Replace(line, "URI=\"([^\"]+)\"", m => $"URI=\"{WithAuth(m.Groups[1].Value)}\"")
+            : line.Length == 0 ? line : WithAuth(line));
+        return Results.Text(string.Join('\n', lines) + "\n", contentType);
+    }
 
     return Results.File(requested, contentType, enableRangeProcessing: true);
 });
@@ -435,8 +456,14 @@ app.MapPut("/settings/max-transcodes", (int value) =>
     });
 }).WithName("SetMaxConcurrentTranscodes").WithOpenApi();
 
-app.MapGet("/pairing", () =>
+app.MapGet("/pairing", (HttpContext ctx) =>
 {
+    // The code is read on the server itself and typed into the TV, so other machines don't get it.
+    if (ctx.Connection.RemoteIpAddress is not { } remoteAddress || !IPAddress.IsLoopback(remoteAddress))
+    {
+        return Results.Json(new { Error = "The pairing code is shown only on the server." }, statusCode: StatusCodes.Status403Forbidden);
+    }
+
     return Results.Ok(new
     {
         pairingCode,
@@ -943,7 +970,7 @@ app.MapPost("/libraries/{id:int}/probe-all", (int id) =>
                 var thumbnailPath = GetItemThumbnailPath(thumbnailsRootPath!, item.Id);
                 if (!System.IO.File.Exists(thumbnailPath))
                 {
-                    if (ffprobeAvailable)
+                    if (ffmpegAvailable)
                     {
                         GenerateThumbnail(item.FilePath, thumbnailPath);
                     }
@@ -2125,12 +2152,15 @@ static string GetItemMasterPlaylistPath(string hlsRootPath, int itemId)
 static string GetHlsState(string hlsRootPath, int itemId)
 {
     var basePath = GetItemHlsPath(hlsRootPath, itemId);
-    if (!File.Exists(Path.Combine(basePath, "stream.m3u8")) &&
-        !File.Exists(Path.Combine(basePath, "stream_0.m3u8")))
+    if (!IsFinishedPlaylist(Path.Combine(basePath, "stream.m3u8")) &&
+        !IsFinishedPlaylist(Path.Combine(basePath, "stream_0.m3u8")))
     {
         return "Missing";
     }
     return "Ready";
+
+    // ffmpeg writes the playlist from the first segment on, and ends it with #EXT-X-ENDLIST once the transcode is whole.
+    static bool IsFinishedPlaylist(string path) => File.Exists(path) && File.ReadAllText(path).Contains("#EXT-X-ENDLIST");
 }
 
 static string GetPlaybackMode(MediaItem item, MediaProbeResult probe, string hlsRootPath)
@@ -2644,7 +2674,7 @@ static PlaybackDecisionResult GetPlaybackDecision(
     }
 
     var playlistPath = GetItemMasterPlaylistPath(hlsRootPath, item.Id);
-    var playlistExists = File.Exists(playlistPath);
+    var playlistExists = File.Exists(playlistPath) && transcodeComplete;
     var transcodeUrl = playlistExists
         ? $"/hls/{item.Id}/master.m3u8"
         : $"/stream/hls/{item.Id}/master.m3u8";
@@ -2689,7 +2719,7 @@ static bool StartTranscodeIfNeeded(
 
     if (transcodeStatuses.TryGetValue(item.Id, out var existing))
     {
-        if (existing.Status == "ready")
+        if (existing.Status == "ready" || existing.Status == "transcoding")
         {
             return false;
         }

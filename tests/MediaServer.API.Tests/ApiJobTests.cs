@@ -77,6 +77,9 @@ public sealed class ApiJobTests : IDisposable
         await _api.StartAsync();
         var code = (await _api.GetJsonAsync("/pairing")).GetProperty("pairingCode").GetString();
         Assert.Matches("^[A-HJ-NP-Z2-9]{6}$", code);
+        // The code is read on the server itself: asked through a network address, it is refused.
+        var networkAddress = (await _api.GetJsonAsync("/diagnostics")).GetProperty("network").GetProperty("localIpv4Addresses").EnumerateArray().Select(x => x.GetString()).First(x => !x!.StartsWith("127."));
+        Assert.Equal(HttpStatusCode.Forbidden, (await _api.Client.GetAsync($"http://{networkAddress}:5076/pairing")).StatusCode);
         await _api.RestartAsync();
         Assert.Equal(code, (await _api.GetJsonAsync("/pairing")).GetProperty("pairingCode").GetString());
 
@@ -220,15 +223,19 @@ public sealed class ApiJobTests : IDisposable
         Assert.Equal("ready", seen[^1]);
         Assert.Equal("Ready", (await _api.GetJsonAsync($"/items/{itemId}/status")).GetProperty("hlsState").GetString());
 
-        using var master = await _api.Client.GetAsync($"/hls/{itemId}/master.m3u8");
+        // A paired Pro device follows the playlists, which hand its credentials on, down to a segment.
+        var token = await _api.PairAsync("tv-1");
+        await _api.SendAsync(HttpMethod.Post, "/pro/unlock", new { deviceId = "tv-1", authToken = token, unlocked = true });
+        var auth = $"deviceId=tv-1&authToken={token}";
+        using var master = await _api.Client.GetAsync($"/hls/{itemId}/master.m3u8?{auth}");
         Assert.Equal("application/vnd.apple.mpegurl", master.Content.Headers.ContentType!.MediaType);
-        Assert.Contains("stream.m3u8", await master.Content.ReadAsStringAsync());
-        var playlist = await _api.Client.GetStringAsync($"/hls/{itemId}/stream.m3u8");
-        Assert.Contains("segment_000.ts", playlist);
-        using var segment = await _api.Client.GetAsync($"/hls/{itemId}/segment_000.ts");
+        Assert.Contains($"\nstream.m3u8?{auth}\n", await master.Content.ReadAsStringAsync());
+        var playlist = await _api.Client.GetStringAsync($"/hls/{itemId}/stream.m3u8?{auth}");
+        Assert.Contains($"\nsegment_000.ts?{auth}\n", playlist);
+        using var segment = await _api.Client.GetAsync($"/hls/{itemId}/segment_000.ts?{auth}");
         Assert.Equal("video/mp2t", segment.Content.Headers.ContentType!.MediaType);
         Assert.True((await segment.Content.ReadAsByteArrayAsync()).Length > 1000);
-        Assert.Equal(HttpStatusCode.NotFound, (await _api.Client.GetAsync($"/hls/{itemId}/missing.ts")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await _api.Client.GetAsync($"/hls/{itemId}/missing.ts?{auth}")).StatusCode);
 
         (status, _) = await _api.SendAsync(HttpMethod.Delete, $"/items/{itemId}/transcode");
         Assert.Equal(200, status);
@@ -365,11 +372,16 @@ public sealed class ApiJobTests : IDisposable
 
         await _api.SendAsync(HttpMethod.Post, $"/items/{itemId}/transcode");
         var deadline = DateTime.UtcNow.AddSeconds(30);
-        while ((await _api.GetJsonAsync($"/items/{itemId}/status")).GetProperty("transcodeStatus").GetProperty("status").GetString() != "transcoding")
+        while ((await _api.GetJsonAsync($"/items/{itemId}/status")).GetProperty("transcodeStatus").GetProperty("progressPercentage").GetDouble() < 10)
         {
             Assert.True(DateTime.UtcNow < deadline, "transcode did not start");
             await Task.Delay(20);
         }
+        // ffmpeg has written the first segments, yet the unfinished copy is not Ready, and asking again leaves it running.
+        var (_, again) = await _api.SendAsync(HttpMethod.Post, $"/items/{itemId}/transcode");
+        Assert.Equal("Missing", again.GetProperty("hlsState").GetString());
+        Assert.Equal("transcoding", again.GetProperty("transcodeStatus").GetProperty("status").GetString());
+        Assert.Equal($"/stream/hls/{itemId}/master.m3u8?deviceId=tv-1&authToken={token}", (await _api.GetJsonAsync($"/items/{itemId}/playback?deviceId=tv-1&authToken={token}")).GetProperty("transcodeUrl").GetString());
         await _api.RestartAsync();
 
         var library = (await _api.GetJsonAsync("/libraries"))[0];
@@ -380,7 +392,7 @@ public sealed class ApiJobTests : IDisposable
         Assert.Equal("mpeg4", item.GetProperty("probe").GetProperty("videoCodec").GetString());
         Assert.Equal("mp3", item.GetProperty("probe").GetProperty("audioStreams")[0].GetProperty("codec").GetString());
         Assert.Equal("ready", (await _api.WaitForTranscodeAsync(itemId)).GetProperty("status").GetString());
-        using var master = await _api.Client.GetAsync($"/hls/{itemId}/master.m3u8");
+        using var master = await _api.Client.GetAsync($"/hls/{itemId}/master.m3u8?deviceId=tv-1&authToken={token}");
         Assert.Equal(HttpStatusCode.OK, master.StatusCode);
         Assert.Equal(0, (await _api.GetJsonAsync("/")).GetProperty("activeTranscodeCount").GetInt32());
         Assert.Equal(code, (await _api.GetJsonAsync("/pairing")).GetProperty("pairingCode").GetString());

@@ -46,7 +46,7 @@ public sealed class ApiRuleTests : IDisposable
         await _api.CreateLibraryAsync();
         var itemId = await _api.ItemIdAsync("a.mp4");
         var token = await _api.PairAsync("tv-1");
-        foreach (var route in new[] { $"/items/{itemId}/playback", $"/stream/direct/{itemId}", $"/stream/hls/{itemId}/master.m3u8" })
+        foreach (var route in new[] { $"/items/{itemId}/playback", $"/stream/direct/{itemId}", $"/stream/hls/{itemId}/master.m3u8", $"/hls/{itemId}/master.m3u8" })
         {
             var (status, body) = await _api.SendAsync(HttpMethod.Get, route);
             Assert.Equal(401, status);
