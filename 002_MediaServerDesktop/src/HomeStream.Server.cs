@@ -446,6 +446,8 @@ namespace MediaServer.Desktop
         private async Task SyncSelectedLibraryItemsAsync(int libraryId)
         {
             var response = await _httpClient.GetFromJsonAsync<LibraryItemsResponse>($"/libraries/{libraryId}/items");
+            // A load for a library that is no longer the selected one is dropped.
+            if (libraryId != _selectedLibraryId) return;
             // A missing item list empties the view and refreshes the dependent summary texts.
             if (response?.Items == null) { LibraryItems.Clear(); OnPropertyChanged(nameof(VideoListSummaryText)); OnPropertyChanged(nameof(SelectedLibraryCountText)); return; }
 
@@ -499,12 +501,14 @@ namespace MediaServer.Desktop
         {
             // A null or cleared selection is ignored, so _selectedLibraryId keeps its last value.
             if (LibrariesListBox.SelectedItem is not LibraryItemViewModel selected) return;
+            // A refresh that selects the same library again keeps the last action's message.
+            var isNewSelection = _selectedLibraryId != selected.Id;
             SelectedLibrary = selected;
             _selectedLibraryId = selected.Id;
             try
             {
                 await SyncSelectedLibraryItemsAsync(selected.Id);
-                StatusMessage = "Loaded items for '" + selected.Name + "'";
+                if (isNewSelection && _selectedLibraryId == selected.Id) StatusMessage = "Loaded items for '" + selected.Name + "'";
             }
             catch (Exception ex) { StatusMessage = "Load items failed: " + ex.Message; }
         }

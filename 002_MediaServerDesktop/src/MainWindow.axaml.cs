@@ -169,7 +169,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // Wait briefly for processes to terminate
             await Task.Delay(1500);
 
-            // Force kill any remaining ffmpeg/ffprobe processes
+            // Force kill any remaining ffmpeg/ffprobe processes run from the tools folder; other programs' copies run on
             var ffmpegProcesses = OperatingSystem.IsWindows() ? new[] { "ffmpeg", "ffprobe" } : new[] { "ffmpeg", "ffprobe" };
             foreach (var proc in ffmpegProcesses)
             {
@@ -177,7 +177,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 {
                     foreach (var p in Process.GetProcessesByName(proc))
                     {
-                        try { p.Kill(entireProcessTree: true); } catch { }
+                        try { if (p.MainModule?.FileName?.StartsWith(GetFfmpegToolsDir()) == true) p.Kill(entireProcessTree: true); } catch { }
                     }
                 }
                 catch { }
@@ -436,7 +436,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (Directory.Exists(extractDir)) Directory.Delete(extractDir, true);
         Directory.CreateDirectory(extractDir);
 
-        var tarProcess = Process.Start(new ProcessStartInfo
+        using var tarProcess = Process.Start(new ProcessStartInfo
         {
             FileName = "tar",
             ArgumentList = { "-xJf", tempFile, "-C", extractDir },
@@ -444,7 +444,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             RedirectStandardError = true
         });
 
-        if (tarProcess != null) await tarProcess.WaitForExitAsync();
+        if (tarProcess != null)
+        {
+            // stderr is read to its end, so that tar never waits on a full pipe.
+            var tarError = await tarProcess.StandardError.ReadToEndAsync();
+            await tarProcess.WaitForExitAsync();
+            if (tarProcess.ExitCode != 0) throw new Exception($"tar could not unpack the download: {tarError.Trim()}");
+        }
 
         // Copy from extracted bin/ to tools dir
         Directory.CreateDirectory(toolsDir);

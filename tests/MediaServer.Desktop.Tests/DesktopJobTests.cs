@@ -125,6 +125,12 @@ public sealed class DesktopJobTests : IDisposable
         Click(window, "Scan");
         await Until(() => window.StatusMessage == "Scan completed.");
         Assert.Equal(2, window.LibraryItems.Count);
+        // The 5-second auto refresh selects the library again, and the action's message stays.
+        var shown = window.Libraries[0];
+        await Until(() => !ReferenceEquals(window.Libraries[0], shown), 10);
+        var settled = DateTime.UtcNow.AddSeconds(1);
+        await Until(() => DateTime.UtcNow > settled);
+        Assert.Equal("Scan completed.", window.StatusMessage);
 
         Click(window, "Probe All");
         await Until(() => window.StatusMessage == "Probe all completed.");
